@@ -217,13 +217,16 @@ namespace MapPainterGpxReaderPlugin
 				{
 					if (element.Equals("trkpt") && parent_element.Equals("trkseg"))
 					{
-						// A point missing either lat or lon is dropped silently, so its time (if
-						// any) is already in the time list and indices can shift.
+						// A point missing either lat or lon is dropped silently; the time it added
+						// (the only way the time list outgrows the lat list) is dropped with it, so
+						// time index i keeps lining up with point i.
 						if (lat != -200 && lon != -200)
 						{
 							currentcontour_lat.Add(lat);
 							currentcontour_lon.Add(lon);
 						}
+						else if (currentcontour_time.Count > currentcontour_lat.Count)
+							currentcontour_time.RemoveAt(currentcontour_time.Count - 1);
 						return;
 					}
 					else if (element.Equals("trkseg") && parent_element.Equals("trk"))
