@@ -20,10 +20,11 @@ namespace TrackReaderTests
 		{
 			List<Unit> units = Load("gpx", @"<?xml version=""1.0""?>
 <gpx version=""1.1"" xmlns=""http://www.topografix.com/GPX/1/1"">
+  <name>Day out</name><desc>GPX 1.0 file-level fields</desc><url>http://example.com</url>
   <trk><name>Morning</name><desc>Walk</desc>
     <trkseg>
       <trkpt lat=""47.5"" lon=""19.25""><ele>100</ele><time>2020-05-01T10:00:00Z</time><extensions><speed>3</speed></extensions></trkpt>
-      <trkpt lat=""47.75"" lon=""19.5""><time>2020-05-01T10:01:00Z</time></trkpt>
+      <trkpt lat=""47.75"" lon=""19.5""><time>2020-05-01T10:01:00Z</time><name>P2</name><desc>Bench</desc><url>http://example.com/p</url><link href=""http://example.com/p2""><type>text/html</type></link></trkpt>
     </trkseg>
     <trkseg><trkpt lat=""-33.5"" lon=""-70.75""/></trkseg>
   </trk>
@@ -65,7 +66,7 @@ namespace TrackReaderTests
 		public void Waypoints()
 		{
 			List<Unit> units = Load("gpx", @"<gpx>
-<wpt lat=""47.5"" lon=""19.25""><ele>120.5</ele><time>2020-05-01T09:00:00Z</time><name>Camp</name><desc>Tents</desc><link href=""http://example.com/camp""><text>site</text></link><type>Campground</type></wpt>
+<wpt lat=""47.5"" lon=""19.25""><ele>120.5</ele><time>2020-05-01T09:00:00Z</time><name>Camp</name><desc>Tents</desc><link href=""http://example.com/camp""><text>site</text><type>text/html</type></link><type>Campground</type></wpt>
 <wpt lat=""-12.5"" lon=""130.75""><name>Well</name></wpt>
 </gpx>", out string error);
 
@@ -80,7 +81,7 @@ namespace TrackReaderTests
 
 		[Theory]
 		[InlineData("<kml><trk/></kml>", "unknown element: kml")]
-		[InlineData("<gpx><trk><trkseg><trkpt lat=\"1\" lon=\"2\"><name>x</name></trkpt></trkseg></trk></gpx>", "element <name> is at invalid level 5")]
+		[InlineData("<gpx><trk><trkpt lat=\"1\" lon=\"2\"/></trk></gpx>", "element <trkpt> is at invalid level 3")]
 		[InlineData("<gpx><wpt lat=\"91\" lon=\"2\"/></gpx>", "lat value must be between -90 and 90")]
 		public void ErrorsAreReturnedAsText(string gpx, string message)
 		{

@@ -45,15 +45,17 @@ namespace TrackReaderTests
 		{
 			List<Unit> units = Load("wpt", "Waypoint File Version 1.1\r\nWGS 84\r\nReserved 2\r\nReserved 3\r\n" +
 				"1,Camp,47.100000,19.200000,44000.5,0,1,3,0,65535,Tents\r\n" +
-				"2,Well,-12.500000,130.750000\r\n", out string error);
+				"2,Well,-12.500000,130.750000\r\n" +
+				"3,Ford,46.000000,18.500000,,0,1,3,0,65535\r\n", out string error);
 
 			Assert.Null(error);
 			List<Point> points = Assert.Single(units).Points;
-			Assert.Equal(2, points.Count);
+			Assert.Equal(3, points.Count);
 			Assert.Equal((47.1, 19.2, Utc(2020, 6, 18, 12, 0)), (points[0].Lat, points[0].Lon, points[0].Time));
 			Assert.Equal(new[] { new KeyValuePair<string, string>("name", "Camp") }, points[0].Properties);
 			Assert.Equal((-12.5, 130.75, default(DateTime)), (points[1].Lat, points[1].Lon, points[1].Time));
 			Assert.Equal(new[] { new KeyValuePair<string, string>("name", "Well") }, points[1].Properties);
+			Assert.Equal((46.0, 18.5, default(DateTime)), (points[2].Lat, points[2].Lon, points[2].Time));
 		}
 
 		[Fact]

@@ -103,8 +103,9 @@ namespace MapPainterGpxReaderPlugin
 				}
 			}
 			
-			// Each clause allows one element at one depth under one parent; an element matching no
-			// clause aborts the whole load with this exception.
+			// Each clause allows one element under one parent (at one depth, except type under link,
+			// which stands wherever link does); an element matching no clause aborts the whole load
+			// with this exception.
 			if ((!element.Equals("gpx") || d != 1 || !parent_element.Equals("document root")) &&
 			    (!element.Equals("trk") || d != 2 || !parent_element.Equals("gpx")) &&
 			    (!element.Equals("name") || d != 3 || (!parent_element.Equals("wpt") && !parent_element.Equals("trk"))) &&
@@ -113,6 +114,14 @@ namespace MapPainterGpxReaderPlugin
 			    (!element.Equals("link") || d != 3 || (!parent_element.Equals("wpt") && !parent_element.Equals("trk"))) &&
 			    (!element.Equals("type") || d != 3 || (!parent_element.Equals("wpt") && !parent_element.Equals("trk"))) && 
 			    (!element.Equals("type") || d != 5 || !parent_element.Equals("trkpt")) && 
+			    (!element.Equals("type") || !parent_element.Equals("link")) &&
+			    (!element.Equals("name") || d != 5 || !parent_element.Equals("trkpt")) &&
+			    (!element.Equals("desc") || d != 5 || !parent_element.Equals("trkpt")) &&
+			    (!element.Equals("url") || d != 5 || !parent_element.Equals("trkpt")) &&
+			    (!element.Equals("link") || d != 5 || !parent_element.Equals("trkpt")) &&
+			    (!element.Equals("name") || d != 2 || !parent_element.Equals("gpx")) &&
+			    (!element.Equals("desc") || d != 2 || !parent_element.Equals("gpx")) &&
+			    (!element.Equals("url") || d != 2 || !parent_element.Equals("gpx")) &&
 			    (!element.Equals("trkseg") || d != 3 || !parent_element.Equals("trk")) && (!element.Equals("trkpt") || d != 4 || !parent_element.Equals("trkseg")) &&
 			    (!element.Equals(TRKPT_ELE_EXTRA_NAME) || d != 5 || !parent_element.Equals("trkpt")) &&
 			    (!element.Equals("time") || d != 5 || !parent_element.Equals("trkpt")) &&
@@ -406,7 +415,7 @@ namespace MapPainterGpxReaderPlugin
 			bool unitstarted = false;
 			try
 			{
-				using (Stream ist = new FileStream(filename, FileMode.Open))
+				using (Stream ist = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 				{
 					app.StartUnit();
 					// Tracks whether EndUnit still has to be called, so finally closes a unit

@@ -162,7 +162,10 @@ namespace OziReaderPlugin
 						num2 = double.Parse(text3);
 						break;
 					case 4:
-						dateTime = DateTime.SpecifyKind(DateTime.FromOADate(double.Parse(text3)), DateTimeKind.Utc);
+						if (!string.IsNullOrWhiteSpace(text3))
+						{
+							dateTime = DateTime.SpecifyKind(DateTime.FromOADate(double.Parse(text3)), DateTimeKind.Utc);
+						}
 						break;
 					}
 				}
@@ -229,7 +232,7 @@ namespace OziReaderPlugin
 			bool flag = false;
 			try
 			{
-				using (Stream stream = new FileStream(filename, FileMode.Open))
+				using (Stream stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 				{
 					app.StartUnit();
 					flag = true;
