@@ -23,17 +23,17 @@ namespace OziReaderPlugin
 
 		private void processTrack(int n, StreamReader reader)
 		{
-			bool flag = false;
+			bool altitudeInFeet = false;
 			object track = app.CreateTrack();
-			List<double> list = new List<double>();
-			List<double> list2 = new List<double>();
-			List<DateTime> list3 = new List<DateTime>();
-			string text = null;
+			List<double> latitudes = new List<double>();
+			List<double> longitudes = new List<double>();
+			List<DateTime> times = new List<DateTime>();
+			string trackName = null;
 			while (!reader.EndOfStream)
 			{
-				string text2 = reader.ReadLine().Trim();
+				string line = reader.ReadLine().Trim();
 				n++;
-				if (string.IsNullOrEmpty(text2))
+				if (string.IsNullOrEmpty(line))
 				{
 					continue;
 				}
@@ -42,92 +42,92 @@ namespace OziReaderPlugin
 				switch (n)
 				{
 				case 3:
-					flag = text2.ToLower() == "altitude is in feet";
+					altitudeInFeet = line.ToLower() == "altitude is in feet";
 					continue;
 				case 4:
 				case 6:
 					continue;
 				case 5:
 				{
-					string[] array = text2.Split(',');
-					if (array != null && array.Length >= 4)
+					string[] headerFields = line.Split(',');
+					if (headerFields != null && headerFields.Length >= 4)
 					{
-						text = array[3].Trim();
+						trackName = headerFields[3].Trim();
 					}
 					continue;
 				}
 				}
-				string[] array2 = text2.Split(',');
-				double? num = null;
-				double? num2 = null;
-				double? num3 = null;
-				double? num4 = null;
-				DateTime? dateTime = null;
-				for (int i = 0; i < Math.Min(5, array2.Length); i++)
+				string[] fields = line.Split(',');
+				double? lat = null;
+				double? lon = null;
+				double? altitude = null;
+				double? date = null;
+				DateTime? time = null;
+				for (int i = 0; i < Math.Min(5, fields.Length); i++)
 				{
-					string text3 = array2[i].Trim();
-					if (string.IsNullOrEmpty(text3))
+					string field = fields[i].Trim();
+					if (string.IsNullOrEmpty(field))
 					{
 						continue;
 					}
 					switch (i)
 					{
 					case 0:
-						num = double.Parse(text3);
+						lat = double.Parse(field);
 						continue;
 					case 1:
-						num2 = double.Parse(text3);
+						lon = double.Parse(field);
 						continue;
 					case 2:
 						// A value of 1 in the third field marks a new segment: the points gathered
 						// so far are flushed as one segment and fresh lists are started, so the
 						// marked point opens the next segment.
-						if (int.TryParse(text3, out var result) && result == 1 && list.Count > 0 && list2.Count == list.Count)
+						if (int.TryParse(field, out var result) && result == 1 && latitudes.Count > 0 && longitudes.Count == latitudes.Count)
 						{
 							// Times are passed only when every point had one; a partial time list
 							// is dropped rather than misaligned with the coordinates.
-							app.AddTrackSegment(track, list, list2, (list3.Count == list.Count) ? list3 : null);
-							if (text != null)
+							app.AddTrackSegment(track, latitudes, longitudes, (times.Count == latitudes.Count) ? times : null);
+							if (trackName != null)
 							{
-								app.AddTrackProperty(track, "name", text);
+								app.AddTrackProperty(track, "name", trackName);
 							}
-							list = new List<double>();
-							list2 = new List<double>();
-							list3 = new List<DateTime>();
+							latitudes = new List<double>();
+							longitudes = new List<double>();
+							times = new List<DateTime>();
 						}
 						continue;
 					case 3:
-						num3 = double.Parse(text3);
-						if (flag)
+						altitude = double.Parse(field);
+						if (altitudeInFeet)
 						{
 							// Feet to metres, 0.3048 m per foot; 1000 ft becomes 304.8 m.
-							num3 *= 0.3048;
+							altitude *= 0.3048;
 						}
 						continue;
 					case 4:
-						num4 = double.Parse(text3);
+						date = double.Parse(field);
 						// The fifth field is an OLE Automation date, days since 30 Dec 1899; 1.5
 						// gives 31 Dec 1899 12:00, marked as UTC.
-						dateTime = DateTime.SpecifyKind(DateTime.FromOADate(num4.Value), DateTimeKind.Utc);
+						time = DateTime.SpecifyKind(DateTime.FromOADate(date.Value), DateTimeKind.Utc);
 						continue;
 					}
 				}
-				if (num.HasValue && num2.HasValue)
+				if (lat.HasValue && lon.HasValue)
 				{
-					list.Add(num.Value);
-					list2.Add(num2.Value);
-					if (dateTime.HasValue)
+					latitudes.Add(lat.Value);
+					longitudes.Add(lon.Value);
+					if (time.HasValue)
 					{
-						list3.Add(dateTime.Value);
+						times.Add(time.Value);
 					}
 				}
 			}
-			if (list.Count > 0 && list2.Count == list.Count)
+			if (latitudes.Count > 0 && longitudes.Count == latitudes.Count)
 			{
-				app.AddTrackSegment(track, list, list2, (list3.Count == list.Count) ? list3 : null);
-				if (text != null)
+				app.AddTrackSegment(track, latitudes, longitudes, (times.Count == latitudes.Count) ? times : null);
+				if (trackName != null)
 				{
-					app.AddTrackProperty(track, "name", text);
+					app.AddTrackProperty(track, "name", trackName);
 				}
 			}
 		}
@@ -136,83 +136,83 @@ namespace OziReaderPlugin
 		{
 			while (!reader.EndOfStream)
 			{
-				string text = reader.ReadLine().Trim();
+				string line = reader.ReadLine().Trim();
 				n++;
-				if (string.IsNullOrEmpty(text) || n == 3 || n == 4)
+				if (string.IsNullOrEmpty(line) || n == 3 || n == 4)
 				{
 					continue;
 				}
-				string[] array = text.Split(',');
-				string text2 = null;
-				double? num = null;
-				double? num2 = null;
-				DateTime? dateTime = null;
-				for (int i = 0; i < Math.Min(10, array.Length); i++)
+				string[] fields = line.Split(',');
+				string name = null;
+				double? lat = null;
+				double? lon = null;
+				DateTime? time = null;
+				for (int i = 0; i < Math.Min(10, fields.Length); i++)
 				{
-					string text3 = array[i];
+					string field = fields[i];
 					switch (i)
 					{
 					case 1:
-						text2 = text3.Trim();
+						name = field.Trim();
 						break;
 					case 2:
-						num = double.Parse(text3);
+						lat = double.Parse(field);
 						break;
 					case 3:
-						num2 = double.Parse(text3);
+						lon = double.Parse(field);
 						break;
 					case 4:
-						if (!string.IsNullOrWhiteSpace(text3))
+						if (!string.IsNullOrWhiteSpace(field))
 						{
-							dateTime = DateTime.SpecifyKind(DateTime.FromOADate(double.Parse(text3)), DateTimeKind.Utc);
+							time = DateTime.SpecifyKind(DateTime.FromOADate(double.Parse(field)), DateTimeKind.Utc);
 						}
 						break;
 					}
 				}
-				if (num.HasValue && num2.HasValue)
+				if (lat.HasValue && lon.HasValue)
 				{
 					// A point without a time gets default(DateTime).
-					object point = app.CreatePoint(num.Value, num2.Value, dateTime ?? default(DateTime));
-					app.AddPointProperty(point, "name", text2);
+					object point = app.CreatePoint(lat.Value, lon.Value, time ?? default(DateTime));
+					app.AddPointProperty(point, "name", name);
 				}
 			}
 		}
 
 		private void read(Stream sin)
 		{
-			bool flag = false;
+			bool isWaypointFile = false;
 			StreamReader streamReader = new StreamReader(sin);
-			int num = 0;
+			int n = 0;
 			while (!streamReader.EndOfStream)
 			{
-				string text = streamReader.ReadLine().Trim();
-				num++;
-				if (string.IsNullOrEmpty(text))
+				string line = streamReader.ReadLine().Trim();
+				n++;
+				if (string.IsNullOrEmpty(line))
 				{
 					continue;
 				}
 				// The two header lines are handled here; after line 2 the whole rest of the stream
 				// is consumed by the process method, so reaching any later line throws.
-				switch (num)
+				switch (n)
 				{
 				case 1:
-					if (text.ToLower().Contains("waypoint"))
+					if (line.ToLower().Contains("waypoint"))
 					{
-						flag = true;
+						isWaypointFile = true;
 					}
 					break;
 				case 2:
-					if (text != "WGS 84")
+					if (line != "WGS 84")
 					{
 						throw new InvalidDataException("OziReader: a formátum nem WGS 84");
 					}
-					if (flag)
+					if (isWaypointFile)
 					{
-						processWaypoint(num, streamReader);
+						processWaypoint(n, streamReader);
 					}
 					else
 					{
-						processTrack(num, streamReader);
+						processTrack(n, streamReader);
 					}
 					break;
 				default:
@@ -229,18 +229,18 @@ namespace OziReaderPlugin
 			Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
 			app = caller;
 			string result = null;
-			bool flag = false;
+			bool unitStarted = false;
 			try
 			{
 				using (Stream stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 				{
 					app.StartUnit();
-					flag = true;
+					unitStarted = true;
 					read(stream);
 					// EndUnit is called here and the flag cleared, so the finally block closes the
 					// unit only when read or the file open failed after StartUnit.
 					app.EndUnit((Dictionary<string, string>)null);
-					flag = false;
+					unitStarted = false;
 					stream.Close();
 				}
 			}
@@ -251,7 +251,7 @@ namespace OziReaderPlugin
 			}
 			finally
 			{
-				if (flag)
+				if (unitStarted)
 				{
 					app.EndUnit((Dictionary<string, string>)null);
 				}
