@@ -13,7 +13,7 @@ namespace OziReaderPlugin
 
 		public string Author => "Trackman";
 
-		public string[] Extensions => new string[2] { "wpt", "plt" };
+		public string[] Extensions => new string[] { "wpt", "plt" };
 
 		public string FileTypeName => "Ozi waypoint and track file";
 
@@ -61,7 +61,6 @@ namespace OziReaderPlugin
 				double? lat = null;
 				double? lon = null;
 				double? altitude = null;
-				double? date = null;
 				DateTime? time = null;
 				for (int i = 0; i < Math.Min(5, fields.Length); i++)
 				{
@@ -105,10 +104,9 @@ namespace OziReaderPlugin
 						}
 						continue;
 					case 4:
-						date = double.Parse(field);
 						// The fifth field is an OLE Automation date, days since 30 Dec 1899; 1.5
 						// gives 31 Dec 1899 12:00, marked as UTC.
-						time = DateTime.SpecifyKind(DateTime.FromOADate(date.Value), DateTimeKind.Utc);
+						time = DateTime.SpecifyKind(DateTime.FromOADate(double.Parse(field)), DateTimeKind.Utc);
 						continue;
 					}
 				}
@@ -239,7 +237,7 @@ namespace OziReaderPlugin
 					read(stream);
 					// EndUnit is called here and the flag cleared, so the finally block closes the
 					// unit only when read or the file open failed after StartUnit.
-					app.EndUnit((Dictionary<string, string>)null);
+					app.EndUnit(null);
 					unitStarted = false;
 					stream.Close();
 				}
@@ -253,7 +251,7 @@ namespace OziReaderPlugin
 			{
 				if (unitStarted)
 				{
-					app.EndUnit((Dictionary<string, string>)null);
+					app.EndUnit(null);
 				}
 			}
 			app = null;
