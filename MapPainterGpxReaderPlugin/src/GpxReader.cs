@@ -59,7 +59,7 @@ namespace MapPainterGpxReaderPlugin
 			sets.IgnoreComments = true;
 			XmlReader xsr = XmlReader.Create(ist, sets);
 			
-			bool foundgpxendl1 = false;
+			bool foundgpxroot = false;
 			while (xsr.Read())
 			{
 				if (xsr.NodeType == XmlNodeType.Element)
@@ -69,7 +69,7 @@ namespace MapPainterGpxReaderPlugin
 					// with an exception.
 					if (element.Equals("gpx"))
 					{
-						foundgpxendl1 = true;
+						foundgpxroot = true;
 						processElement(xsr, 1, element, "document root", false, false);
 					}
 					else
@@ -77,7 +77,7 @@ namespace MapPainterGpxReaderPlugin
 				}
 			}
 			xsr.Close();
-			if (!foundgpxendl1)
+			if (!foundgpxroot)
 				throw new Exception("GpxReader: empty gpx file (no gpx tag at the root of the document)");
 		}
 		
